@@ -93,6 +93,8 @@ namespace EventLogs
 
                     }
                     Console.Read();
+                    foreach (EventLog log in eventLogs.Keys)
+                        log.Dispose();
                 }
 
             }
