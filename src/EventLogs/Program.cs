@@ -81,7 +81,7 @@ namespace EventLogs
                         string[] elements = logSource[1].ToLower().Split(',');
 
                         sourceElements.Add(source, new List<string>(elements));
-                        if (!EventLog.SourceExists(source))
+                        if (!EventLog.Exists(source))
                         {
                             throw new Exception("ERROR: Source " + source + " does not exist in the EventLog");
                         }

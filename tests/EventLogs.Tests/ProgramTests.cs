@@ -24,6 +24,7 @@ namespace EventLogs.Tests
         [Fact]
         public void WatchPrintsNewEntriesOfTheListedSourcesOnly()
         {
+            EventLog.DeleteEventSource("System"); //a log need not be a source of its own name
             string output = Run("\"Application=sourcea,sourceb;System=sourcec\"", new[] { "sourcea", "sourcec" },
                 ("sourced", EventLogEntryType.Information, "not listed"),
                 ("sourceb", EventLogEntryType.Information, "started"),
