@@ -37,8 +37,8 @@ namespace EventLogs
                     {
                         startIndex = 1; //start the elements search at 1, since there's a type parameter
                         Int32 index = paramString.IndexOf("-type=") + 6;
-                        Int32 num = paramString.IndexOf(" ", index);
-                        string substr = paramString.Substring(index, num - index);
+                        Int32 endIndex = paramString.IndexOf(" ", index);
+                        string substr = paramString.Substring(index, endIndex - index);
                         string[] types = substr.Split(',');
                         foreach (string type in types)
                         {
