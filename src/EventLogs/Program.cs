@@ -77,16 +77,16 @@ namespace EventLogs
                     foreach (string eventSource in eventSources)
                     {
                         string[] logSource = eventSource.Split('=');
-                        string source = logSource[0].Trim();
+                        string logName = logSource[0].Trim();
                         string[] elements = logSource[1].ToLower().Split(',');
 
-                        sourceElements.Add(source, new List<string>(elements));
-                        if (!EventLog.Exists(source))
+                        sourceElements.Add(logName, new List<string>(elements));
+                        if (!EventLog.Exists(logName))
                         {
-                            throw new Exception("ERROR: Source " + source + " does not exist in the EventLog");
+                            throw new Exception("ERROR: Source " + logName + " does not exist in the EventLog");
                         }
 
-                        EventLog log = new EventLog(source);
+                        EventLog log = new EventLog(logName);
                         log.EntryWritten += new EntryWrittenEventHandler(EventLog_EntryWritten);
                         log.EnableRaisingEvents = true;
                         eventLogs.Add(log, new List<string>(elements));
